@@ -126,7 +126,7 @@ namespace PuenteZKTeco
             }
 
             // Definir carpeta de salida local (para compatibilidad retroactiva/demo)
-            string outputPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..\\public\\img\\huella_actual.bmp");
+            string outputPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../public/img/huella_actual.bmp");
             Directory.CreateDirectory(Path.GetDirectoryName(outputPath));
             
             Console.WriteLine("=> [WEB] Modo Archivo Activado.");
