@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace PuenteZKTeco.Tests
@@ -87,24 +88,24 @@ namespace PuenteZKTeco.Tests
         }
 
         [Fact]
-        public void ServidorLocal_AntesDeCapturar()
+        public async Task ServidorLocal_AntesDeCapturar()
         {
             using (var puente = new Puente())
             {
                 puente.Iniciar().Esperar("[HTTP] Servidor local");
 
-                var sinHuella = http.GetAsync(Huella).Result;
+                var sinHuella = await http.GetAsync(Huella);
                 Assert.Equal(404, (int)sinHuella.StatusCode);
-                Assert.Equal("No fingerprint captured yet", sinHuella.Content.ReadAsStringAsync().Result);
+                Assert.Equal("No fingerprint captured yet", await sinHuella.Content.ReadAsStringAsync());
 
-                var opciones = http.SendAsync(new HttpRequestMessage(HttpMethod.Options, Huella)).Result;
+                var opciones = await http.SendAsync(new HttpRequestMessage(HttpMethod.Options, Huella));
                 Assert.Equal(200, (int)opciones.StatusCode);
                 Assert.Equal("*", opciones.Headers.GetValues("Access-Control-Allow-Origin").Single());
                 Assert.Equal("true", opciones.Headers.GetValues("Access-Control-Allow-Private-Network").Single());
 
-                var otra = http.GetAsync("http://127.0.0.1:18500/otra").Result;
+                var otra = await http.GetAsync("http://127.0.0.1:18500/otra");
                 Assert.Equal(404, (int)otra.StatusCode);
-                Assert.Equal("Not Found", otra.Content.ReadAsStringAsync().Result);
+                Assert.Equal("Not Found", await otra.Content.ReadAsStringAsync());
             }
         }
 
