@@ -26,11 +26,24 @@ namespace PuenteZKTeco.Tests
             bridge.Esperar("[HTTP] Servidor local");
         }
 
+        // Repite la lectura hasta que cumpla la condición, con un límite
+        static byte[] Sondear(Func<byte[]> leer, Func<byte[], bool> listo)
+        {
+            byte[] leido = leer();
+            for (int i = 0; i < 100 && !listo(leido); i++)
+            {
+                Thread.Sleep(100);
+                leido = leer();
+            }
+            return leido;
+        }
+
+        // El puente anuncia la huella antes de publicarla: se espera la que corresponde a este dedo
         static byte[] Capturar(Puente puente, Proceso bridge, byte[] pixeles)
         {
             puente.Dedo(pixeles);
             bridge.Esperar("¡Huella Escaneada Correctamente!");
-            return http.GetByteArrayAsync(Huella).Result;
+            return Sondear(() => http.GetAsync(Huella).Result.Content.ReadAsByteArrayAsync().Result, bmp => bmp.Skip(1078).SequenceEqual(pixeles.Select(Contraste)));
         }
 
         static void VerificarBmp(byte[] bmp, int ancho, int alto)
@@ -47,15 +60,6 @@ namespace PuenteZKTeco.Tests
             }
         }
 
-        static void EsperarArchivo(string archivo, byte[] esperado)
-        {
-            for (int i = 0; i < 100 && !(File.Exists(archivo) && File.ReadAllBytes(archivo).SequenceEqual(esperado)); i++)
-            {
-                Thread.Sleep(100);
-            }
-            Assert.Equal(esperado, File.ReadAllBytes(archivo));
-        }
-
         [Fact]
         public void Captura_SirveYGuardaLaUltimaHuellaConContraste()
         {
@@ -70,7 +74,7 @@ namespace PuenteZKTeco.Tests
                     byte[] bmp = Capturar(puente, bridge, dedo);
                     VerificarBmp(bmp, 8, 4);
                     Assert.Equal(dedo.Select(Contraste), bmp.Skip(1078));
-                    EsperarArchivo(local, bmp);
+                    Assert.Equal(bmp, Sondear(() => File.Exists(local) ? File.ReadAllBytes(local) : new byte[0], bmp.SequenceEqual));
                 }
             }
         }
