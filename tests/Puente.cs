@@ -120,7 +120,7 @@ namespace PuenteZKTeco.Tests
                         vistos[texto] = i + 1;
                         return lineas[i];
                     }
-                    Assert.True(DateTime.UtcNow < limite, $"No llegó «{texto}»:\n{string.Join("\n", lineas)}");
+                    Assert.True(DateTime.UtcNow < limite, $"No llegó «{texto}»:\n{Consola}");
                     Monitor.Wait(lineas, 500);
                 }
             }
