@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Threading;
@@ -78,8 +79,16 @@ namespace PuenteZKTeco
 
                 if (uri.Contains("http://") || uri.Contains("https://"))
                 {
-                    gRemoteServerUrl = uri;
-                    Console.WriteLine("=> [REMOTO] Servidor de sincronización: " + gRemoteServerUrl);
+                    // Solo un servidor de la aplicación consular autorizada (OrigenesPermitidos) recibe latidos y huellas
+                    if (Uri.TryCreate(uri, UriKind.Absolute, out Uri serverUri) && IsAllowedOrigin(serverUri.GetLeftPart(UriPartial.Authority)))
+                    {
+                        gRemoteServerUrl = uri;
+                        Console.WriteLine("=> [REMOTO] Servidor de sincronización: " + gRemoteServerUrl);
+                    }
+                    else
+                    {
+                        Console.WriteLine("=> [REMOTO] [ADVERTENCIA] Servidor no autorizado, sin sincronización: " + uri);
+                    }
                 }
             }
             else
@@ -417,6 +426,13 @@ namespace PuenteZKTeco
             { IsBackground = true }.Start();
         }
 
+        // ¿Es un origen (esquema://host[:puerto]) de la aplicación web consular? Lista en OrigenesPermitidos de PuenteZKTeco.exe.config
+        private static bool IsAllowedOrigin(string origin)
+        {
+            string[] allowed = (ConfigurationManager.AppSettings["OrigenesPermitidos"] ?? "").Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            return Array.Exists(allowed, o => string.Equals(o.TrimEnd('/'), origin, StringComparison.OrdinalIgnoreCase));
+        }
+
         private static void ProcessRequest(HttpListenerContext context)
         {
             var req = context.Request;
@@ -424,11 +440,16 @@ namespace PuenteZKTeco
 
             try
             {
-                // Global CORS & PNA headers
-                resp.Headers.Add("Access-Control-Allow-Origin", "*");
+                // CORS & PNA headers: solo para los orígenes de la aplicación consular autorizada
+                string origin = req.Headers["Origin"];
+                if (origin != null && IsAllowedOrigin(origin))
+                {
+                    resp.Headers.Add("Access-Control-Allow-Origin", origin);
+                    resp.Headers.Add("Vary", "Origin");
+                    resp.Headers.Add("Access-Control-Allow-Private-Network", "true");
+                }
                 resp.Headers.Add("Access-Control-Allow-Methods", "GET, OPTIONS");
                 resp.Headers.Add("Access-Control-Allow-Headers", "Content-Type, Accept, X-Requested-With, Access-Control-Allow-Private-Network");
-                resp.Headers.Add("Access-Control-Allow-Private-Network", "true");
                 resp.Headers.Add("Access-Control-Max-Age", "86400");
 
                 if (req.HttpMethod == "OPTIONS")

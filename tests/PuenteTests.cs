@@ -102,10 +102,19 @@ namespace PuenteZKTeco.Tests
                 Assert.Equal(404, (int)sinHuella.StatusCode);
                 Assert.Equal("No fingerprint captured yet", await sinHuella.Content.ReadAsStringAsync());
 
-                var opciones = await http.SendAsync(new HttpRequestMessage(HttpMethod.Options, Huella));
-                Assert.Equal(200, (int)opciones.StatusCode);
-                Assert.Equal("*", opciones.Headers.GetValues("Access-Control-Allow-Origin").Single());
-                Assert.Equal("true", opciones.Headers.GetValues("Access-Control-Allow-Private-Network").Single());
+                // Solo el origen de OrigenesPermitidos (PuenteZKTeco.exe.config) puede leer la huella desde el navegador
+                var opciones = new HttpRequestMessage(HttpMethod.Options, Huella);
+                opciones.Headers.Add("Origin", "http://127.0.0.1:18600");
+                var permitido = await http.SendAsync(opciones);
+                Assert.Equal(200, (int)permitido.StatusCode);
+                Assert.Equal("http://127.0.0.1:18600", permitido.Headers.GetValues("Access-Control-Allow-Origin").Single());
+                Assert.Equal("true", permitido.Headers.GetValues("Access-Control-Allow-Private-Network").Single());
+
+                var ajeno = new HttpRequestMessage(HttpMethod.Get, Huella);
+                ajeno.Headers.Add("Origin", "http://127.0.0.1:18601");
+                var rechazado = await http.SendAsync(ajeno);
+                Assert.False(rechazado.Headers.Contains("Access-Control-Allow-Origin"));
+                Assert.False(rechazado.Headers.Contains("Access-Control-Allow-Private-Network"));
 
                 var otra = await http.GetAsync("http://127.0.0.1:18500/otra");
                 Assert.Equal(404, (int)otra.StatusCode);
@@ -153,12 +162,15 @@ namespace PuenteZKTeco.Tests
             }
         }
 
-        [Fact]
-        public void Sincronizacion_EnlaceSinUrlQuedaEnModoLocal()
+        // Un enlace sin URL, o con un servidor fuera de OrigenesPermitidos, no sincroniza nada
+        [Theory]
+        [InlineData("zkteco-bridge://consulado/")]
+        [InlineData("zkteco-bridge://http%3A%2F%2F127.0.0.1%3A18601/")]
+        public void Sincronizacion_EnlaceSinServidorAutorizadoQuedaEnModoLocal(string enlace)
         {
             using (var puente = new Puente())
             {
-                var bridge = puente.Iniciar("8x4", enlace: "zkteco-bridge://consulado/");
+                var bridge = puente.Iniciar("8x4", enlace: enlace);
                 bridge.Esperar("Escaneando huellas");
                 Assert.DoesNotContain("Servidor de sincronización", bridge.Consola);
                 Assert.DoesNotContain("Hilo de latido", bridge.Consola);
