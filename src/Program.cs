@@ -181,10 +181,10 @@ namespace PuenteZKTeco
 
                             BitConverter.GetBytes(bmpHeader.Length).CopyTo(bmpHeader, 2); // Tamaño total
                             BitConverter.GetBytes(1078).CopyTo(bmpHeader, 10); // Offset de datos
-                            BitConverter.GetBytes(40).CopyTo(bmpHeader, 14); // Tamaño de cabecera OSD
+                            BitConverter.GetBytes(40).CopyTo(bmpHeader, 14); // Tamaño de cabecera DIB
                             BitConverter.GetBytes(width).CopyTo(bmpHeader, 18);
                             BitConverter.GetBytes(height).CopyTo(bmpHeader, 22);
-                            bmpHeader[26] = 1; // Bits per plane
+                            bmpHeader[26] = 1; // Planes
                             bmpHeader[28] = 8; // 8-bit grayscale!
                             BitConverter.GetBytes(width * height).CopyTo(bmpHeader, 34);
 
