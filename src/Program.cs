@@ -156,11 +156,11 @@ namespace PuenteZKTeco
                             
                             // Obtener resolución real
                             byte[] paramValue = new byte[4];
-                            int size = 4;
+                            int size = paramValue.Length;
                             zkfp2.GetParameters(mDevHandle, 1, paramValue, ref size);
                             int width = BitConverter.ToInt32(paramValue, 0);
 
-                            size = 4;
+                            size = paramValue.Length;
                             zkfp2.GetParameters(mDevHandle, 2, paramValue, ref size);
                             int height = BitConverter.ToInt32(paramValue, 0);
 
@@ -214,7 +214,7 @@ namespace PuenteZKTeco
 
                                 try
                                 {
-                                    int nSize = 2048;
+                                    int nSize = templateBuf.Length;
                                     int resultCapture = zkfp2.AcquireFingerprint(mDevHandle, capturedImage, templateBuf, ref nSize);
                                     if (resultCapture == zkfp.ZKFP_ERR_OK)
                                     {
